@@ -1,0 +1,11 @@
+namespace Jalradex {
+    using System.Windows.Forms;
+    static class ApplicationConfiguration {
+        public static void Initialize() {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            // Fixes the DPI the Scaled sizes read through DeviceDpi.
+            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        }
+    }
+}
