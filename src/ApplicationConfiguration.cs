@@ -4,8 +4,6 @@ namespace Jalradex {
         public static void Initialize() {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // Fixes the DPI the Scaled sizes read through DeviceDpi.
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
         }
     }
 }

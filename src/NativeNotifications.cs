@@ -479,7 +479,7 @@ internal static class NativeNotifications
 
             string key;
             using (var sha = System.Security.Cryptography.SHA256.Create())
-                key = Convert.ToHexString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(uri))).Substring(0, 16);
+                key = BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(uri))).Replace("-", "").Substring(0, 16);
 
             var path = Path.Combine(dir, key + ".png");
             // A cached file is used with no freshness check; a changed picture behind the same URL
@@ -492,7 +492,7 @@ internal static class NativeNotifications
             if (!(response.Content.Headers.ContentType?.MediaType ?? "").StartsWith("image/")) return null;
             var bytes = await response.Content.ReadAsByteArrayAsync();
 
-            await File.WriteAllBytesAsync(path, bytes);
+            File.WriteAllBytes(path, bytes);
             return path;
         }
         catch

@@ -7,6 +7,13 @@ static class Program
         Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?
             .InformationalVersion?.Split('+')[0] ?? "0.0.0";
 
+    /// <summary>The user's data folder: the log, a handed-over link and the web view's profile.</summary>
+    internal static string DataFolder =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Jalradex");
+
+    /// <summary>This program's file, for the entries that start it again.</summary>
+    internal static string ExePath => Assembly.GetExecutingAssembly().Location;
+
     /// <summary>
     /// One instance only. A second launch hands its address over to the running
     /// instance and quietly gives up.

@@ -24,6 +24,9 @@ sealed class TitleBar : Panel
 	[DllImport("user32.dll")] static extern bool ReleaseCapture();
 	[DllImport("user32.dll")] static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
 
+	/// <summary>The screen's DPI, read once: Mono's Windows Forms has no Control.DeviceDpi.</summary>
+	static new readonly int DeviceDpi = (int)Graphics.FromHwnd(IntPtr.Zero).DpiX;
+
 	/// <summary>Sizes given at 96 DPI, scaled to the control's current DPI.</summary>
 	int Scaled(int atNinetySix) => (int)Math.Round(atNinetySix * DeviceDpi / 96.0);
 
