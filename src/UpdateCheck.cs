@@ -39,7 +39,7 @@ static class UpdateCheck
 		}
 	}
 
-	static async Task CheckOnce()
+	internal static async Task CheckOnce()
 	{
 		try
 		{
