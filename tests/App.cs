@@ -116,5 +116,6 @@ public sealed class App : IDisposable
     {
         Ui(() => Form.Close());
         _server.Kill();
+        Directory.Delete(Site, true);
     }
 }
