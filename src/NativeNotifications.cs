@@ -64,7 +64,7 @@ internal static class NativeNotifications
                 // the typed text is handed on together with the reply target.
                 if (args.Argument.StartsWith("reply="))
                 {
-                    var url = args.Argument.Substring("reply=".Length);
+                    var url = ToastArguments.Parse(args.Argument)["reply"];
                     // A missing or non-string "text" entry counts as empty, and an empty or
                     // all-whitespace reply is dropped without a call.
                     var text = args.UserInput.TryGetValue("text", out var value) ? value as string ?? "" : "";
@@ -78,7 +78,7 @@ internal static class NativeNotifications
                 {
                     // A download just finished: open Explorer with that file already
                     // selected, inside its folder.
-                    ShowInExplorer(args.Argument.Substring("file=".Length));
+                    ShowInExplorer(ToastArguments.Parse(args.Argument)["file"]);
                     return;
                 }
 
@@ -88,7 +88,7 @@ internal static class NativeNotifications
                     try
                     {
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                            args.Argument.Substring("open=".Length))
+                            ToastArguments.Parse(args.Argument)["open"])
                         {
                             UseShellExecute = true
                         });
@@ -173,9 +173,12 @@ internal static class NativeNotifications
             builder.Show(toast =>
             {
                 toast.Tag = tag;
-                // A dismissed toast is forgotten here, so _live only holds toasts that can still
-                // be clicked.
-                toast.Dismissed += (_, _) => _live.Remove(tag);
+                // A toast the user or the app dismisses is forgotten here, on the UI thread with the
+                // rest of _live; one that timed out can still be clicked in the notification center.
+                toast.Dismissed += (_, e) =>
+                {
+                    if (e.Reason != ToastDismissalReason.TimedOut) _ui?.Post(_ => _live.Remove(tag), null);
+                };
                 // Activated is intentionally not handled here: every click arrives on
                 // OnActivated, where the window is available and the event can be reported.
             });

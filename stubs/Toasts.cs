@@ -3,6 +3,8 @@
 // real toast XML; the notifier prints each toast's XML to standard output and keeps the toasts "on
 // screen" (History). The user's side: Click raises OnActivated on a worker thread with the clicked
 // part's arguments and the typed input, as Windows does; Dismiss raises the toast's Dismissed event.
+// As in the toolkit, argument values are escaped (% ; =) and a builder's arguments are added to its
+// buttons too; ToastArguments.Parse reads them back.
 using System.Xml.Linq;
 using Windows.UI.Notifications;
 
@@ -23,7 +25,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public ToastContentBuilder AddArgument(string key, string value)
         {
-            _arguments.Add(key + "=" + value);
+            _arguments.Add(ToastArguments.Pair(key, value));
             return this;
         }
 
@@ -74,7 +76,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                 new XElement("visual", new XElement(_binding)),
                 _audio);
             if (_inputs.Count + _buttons.Count > 0)
-                toast.Add(new XElement("actions", _inputs, _buttons.Select(b => b.ToXml())));
+                toast.Add(new XElement("actions", _inputs, _buttons.Select(b => b.ToXml(_arguments))));
             return new ToastContent(toast.ToString(SaveOptions.DisableFormatting));
         }
 
@@ -121,7 +123,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
         public ToastButton AddArgument(string key, string value)
         {
-            _arguments.Add(key + "=" + value);
+            _arguments.Add(ToastArguments.Pair(key, value));
             return this;
         }
 
@@ -143,12 +145,39 @@ namespace Microsoft.Toolkit.Uwp.Notifications
             return this;
         }
 
-        internal XElement ToXml() => new("action",
+        /// <summary>The button's XML, with the builder's arguments whose keys the button has not set.</summary>
+        internal XElement ToXml(List<string> builder) => new("action",
             new XAttribute("content", _content),
-            new XAttribute("arguments", string.Join(";", _arguments)),
+            new XAttribute("arguments", string.Join(";", _arguments.Concat(
+                builder.Where(pair => !_arguments.Any(own => own.Split('=')[0] == pair.Split('=')[0]))))),
             new XAttribute("activationType", _background ? "background" : "foreground"),
             _textBoxId == null ? null : new XAttribute("hint-inputId", _textBoxId),
             _imageUri == null ? null : new XAttribute("imageUri", _imageUri));
+    }
+
+    public class ToastArguments
+    {
+        readonly Dictionary<string, string> _pairs = new();
+
+        public string this[string key] => _pairs[key];
+
+        /// <summary>Reads "key=value" pairs, ";" between them, back into their unescaped keys and values.</summary>
+        public static ToastArguments Parse(string arguments)
+        {
+            var parsed = new ToastArguments();
+            foreach (var pair in arguments.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var at = pair.IndexOf('=');
+                parsed._pairs[Decode(at < 0 ? pair : pair.Substring(0, at))] = at < 0 ? null : Decode(pair.Substring(at + 1));
+            }
+            return parsed;
+        }
+
+        internal static string Pair(string key, string value) => Encode(key) + "=" + Encode(value);
+
+        static string Encode(string text) => text.Replace("%", "%25").Replace(";", "%3B").Replace("=", "%3D");
+
+        static string Decode(string text) => text.Replace("%3D", "=").Replace("%3B", ";").Replace("%25", "%");
     }
 
     public class ToastNotificationActivatedEventArgsCompat
@@ -185,7 +214,12 @@ namespace Windows.UI.Notifications
     using Microsoft.Toolkit.Uwp.Notifications;
     using Windows.Foundation;
 
-    public class ToastDismissedEventArgs { }
+    public enum ToastDismissalReason { UserCanceled, ApplicationHidden, TimedOut }
+
+    public class ToastDismissedEventArgs
+    {
+        public ToastDismissalReason Reason { get; internal set; }
+    }
 
     public class ToastNotification
     {
@@ -208,11 +242,11 @@ namespace Windows.UI.Notifications
             ToastNotificationManagerCompat.Activate((string)clicked.Attribute(button == null ? "launch" : "arguments") ?? "", input);
         }
 
-        /// <summary>User side: the toast is swiped away.</summary>
-        public void Dismiss()
+        /// <summary>User side: the toast is swiped away, or times out and stays in the notification center.</summary>
+        public void Dismiss(ToastDismissalReason reason = ToastDismissalReason.UserCanceled)
         {
-            ToastNotificationManagerCompat.CreateToastNotifier().Hide(this);
-            Dismissed?.Invoke(this, new ToastDismissedEventArgs());
+            if (reason != ToastDismissalReason.TimedOut) ToastNotificationManagerCompat.CreateToastNotifier().Hide(this);
+            Dismissed?.Invoke(this, new ToastDismissedEventArgs { Reason = reason });
         }
     }
 

@@ -28,7 +28,7 @@ public class NotificationTests(App app)
     }
 
     [Fact]
-    public void Dismissed_toast_is_forgotten()
+    public void Swiped_toast_is_forgotten_and_a_timed_out_one_still_reports_its_click()
     {
         var notification = default(Microsoft.Web.WebView2.Core.CoreWebView2Notification);
         app.Ui(() => notification = app.Page.RaiseNotification("Bo", "See you"));
@@ -40,6 +40,13 @@ public class NotificationTests(App app)
         toast.Click();
         App.Until(app.IsBack);
         Assert.Equal(0, notification.Clicks);
+
+        // Timed out into the notification center, then clicked there.
+        app.Ui(() => notification = app.Page.RaiseNotification("Bo", "Later then"));
+        toast = App.Toast("Later then");
+        toast.Dismiss(Windows.UI.Notifications.ToastDismissalReason.TimedOut);
+        toast.Click();
+        App.Until(() => notification.Clicks == 1);
     }
 
     [Fact]
