@@ -231,8 +231,8 @@ internal static class NativeNotifications
             toast.AddButton(decline);
 
             // Blocks the calling thread until the avatar is cached or the fetch gives up, bounded
-            // by the client's timeout.
-            var avatar = CacheAvatarAsync(avatarUri).GetAwaiter().GetResult();
+            // by the client's timeout; fetched on the pool, so a blocked UI thread cannot stall it.
+            var avatar = Task.Run(() => CacheAvatarAsync(avatarUri)).GetAwaiter().GetResult();
             if (avatar != null)
                 toast.AddAppLogoOverride(new Uri(avatar), ToastGenericAppLogoCrop.Circle);
 

@@ -30,4 +30,14 @@ public class CallTests(App app)
         Thread.Sleep(13_000);
         Assert.Empty(App.Toasts("Design review"));
     }
+
+    [Fact]
+    public void Call_raised_on_the_ui_thread_with_an_avatar_not_yet_cached_still_rings()
+    {
+        var raised = app.Form.BeginInvoke(() =>
+            NativeNotifications.ShowCall("Eve", "Stand-up", "/avatar.png?" + Guid.NewGuid().ToString("N"), false));
+        Assert.True(raised.AsyncWaitHandle.WaitOne(10_000), "the UI thread hung in ShowCall");
+        App.Toast("Stand-up");
+        NativeNotifications.ClearCall();
+    }
 }
