@@ -15,16 +15,16 @@ static class Program
     internal static string ExePath => Assembly.GetExecutingAssembly().Location;
 
     /// <summary>
-    /// One instance only. A second launch hands its address over to the running
+    /// One instance in each user's session. A second launch hands its address over to the running
     /// instance and quietly gives up.
     /// </summary>
-    private const string AppMutexName = @"Global\Jalradex";
+    private const string AppMutexName = @"Local\Jalradex";
 
     /// <summary>
     /// A second launch opens this event so the running instance's listener wakes and
     /// the window comes forward.
     /// </summary>
-    private const string WakeEventName = @"Global\Jalradex.Wake";
+    private const string WakeEventName = @"Local\Jalradex.Wake";
 
     [STAThread]
     static void Main(string[] args)
