@@ -78,7 +78,8 @@ sealed class TitleBar : Panel
 			int px = Scaled(18);
 			Bitmap mark = new(px, px);
 			using (Graphics g = Graphics.FromImage(mark))
-			using (Bitmap source = new Icon(icon, 64, 64).ToBitmap())
+			using (Icon large = new(icon, 64, 64))
+			using (Bitmap source = large.ToBitmap())
 			{
 				g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 				g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
