@@ -168,7 +168,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
             foreach (var pair in arguments.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var at = pair.IndexOf('=');
-                parsed._pairs[Decode(at < 0 ? pair : pair.Substring(0, at))] = at < 0 ? null : Decode(pair.Substring(at + 1));
+                parsed._pairs[Decode(pair.Substring(0, at))] = Decode(pair.Substring(at + 1));
             }
             return parsed;
         }
