@@ -67,8 +67,8 @@ sealed class TitleBar : Panel
 		_maximise = Add("\uE922", ToggleMaximise);
 		Add("\uE921", () => _form.WindowState = FormWindowState.Minimized);
 		AddSeparator();
-		Add("\uE72C", () => RefreshRequested?.Invoke(), tooltip: "Refresh", app: true, glyph_size: 9f);
-		Add("\uE80F", () => HomeRequested?.Invoke(), tooltip: "Home", app: true, glyph_size: 9f);
+		Add("\uE72C", () => RefreshRequested?.Invoke(), tooltip: "Refresh", app: true, glyphSize: 9f);
+		Add("\uE80F", () => HomeRequested?.Invoke(), tooltip: "Home", app: true, glyphSize: 9f);
 		_settings = Add("\uE713", ShowSettings, tooltip: "Settings", app: true);
 
 		// The mark is drawn from a large frame of the icon, scaled down in high quality.
@@ -148,10 +148,10 @@ sealed class TitleBar : Panel
 
 	CaptionButton Add(
 		string glyph, Action onClick, bool isClose = false,
-		string tooltip = null, bool app = false, float? glyph_size = null)
+		string tooltip = null, bool app = false, float? glyphSize = null)
 	{
 		// App buttons take the accent colour and a width of 46 against 42 for the window buttons.
-		CaptionButton b = new(glyph, isClose, app ? Accent : Ink, Hover, Bar, app, glyph_size)
+		CaptionButton b = new(glyph, isClose, app ? Accent : Ink, Hover, Bar, app, glyphSize)
 		{
 			Dock = DockStyle.Right,
 			Width = Scaled(app ? 46 : ButtonWidth),
