@@ -133,7 +133,7 @@ sealed class TitleBar : Panel
 	protected override void OnLayout(LayoutEventArgs e)
 	{
 		base.OnLayout(e);
-		int x = Scaled(HTTOP);
+		int x = Scaled(12);
 		// Setting Height and Dock in the constructor triggers layout before the mark and title
 		// exist, hence the null checks.
 		if (_mark is not null)
