@@ -1,6 +1,5 @@
 using System.Windows.Forms;
-using Classic = System.Drawing;
-using Drawing = System.Drawing.Drawing2D;
+using Drawing2D = System.Drawing.Drawing2D;
 using Text = System.Drawing.Text;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Web.WebView2.Core;
@@ -309,7 +308,7 @@ internal static class NativeNotifications
             using var canvas = new System.Drawing.Bitmap(160, 160);
             using (var g = System.Drawing.Graphics.FromImage(canvas))
             {
-                g.SmoothingMode = Drawing.SmoothingMode.AntiAlias;
+                g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
                 g.TextRenderingHint = Text.TextRenderingHint.AntiAliasGridFit;
                 g.Clear(System.Drawing.Color.Transparent);
                 using var font = new System.Drawing.Font("Segoe MDL2 Assets", 64);
@@ -339,9 +338,9 @@ internal static class NativeNotifications
             using var badge = new System.Drawing.Bitmap(64, 64);
             using (var g = System.Drawing.Graphics.FromImage(badge))
             {
-                g.SmoothingMode = Drawing.SmoothingMode.AntiAlias;
-                g.InterpolationMode = Drawing.InterpolationMode.HighQualityBicubic;
-                g.PixelOffsetMode = Drawing.PixelOffsetMode.HighQuality;
+                g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
+                g.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.PixelOffsetMode = Drawing2D.PixelOffsetMode.HighQuality;
                 g.Clear(System.Drawing.Color.Transparent);
                 using (var ring = new System.Drawing.SolidBrush(fill))
                     g.FillEllipse(ring, 0, 0, 64, 64);
@@ -383,8 +382,8 @@ internal static class NativeNotifications
             using var image = new System.Drawing.Bitmap(364, 180);
             using (var g = System.Drawing.Graphics.FromImage(image))
             {
-                g.SmoothingMode = Drawing.SmoothingMode.AntiAlias;
-                g.InterpolationMode = Drawing.InterpolationMode.HighQualityBilinear;
+                g.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
+                g.InterpolationMode = Drawing2D.InterpolationMode.HighQualityBilinear;
                 if (avatarPath != null)
                 {
                     // A tiny copy of the photo, stretched over the whole banner, spreads
@@ -396,7 +395,7 @@ internal static class NativeNotifications
                     g.DrawImage(colors, new System.Drawing.Rectangle(-20, -20, 404, 220));
                 }
                 // Opaque without a photo, translucent over one.
-                using (var wash = new Drawing.LinearGradientBrush(
+                using (var wash = new Drawing2D.LinearGradientBrush(
                     new System.Drawing.Rectangle(0, 0, 364, 180),
                     System.Drawing.Color.FromArgb(avatarPath == null ? 255 : 205, 46, 147, 199),
                     System.Drawing.Color.FromArgb(avatarPath == null ? 255 : 205, 63, 208, 232),
