@@ -63,13 +63,13 @@ internal static class NativeNotifications
                 // the typed text is handed on together with the reply target.
                 if (args.Argument.StartsWith("reply="))
                 {
-                    var url = ToastArguments.Parse(args.Argument)["reply"];
+                    var target = ToastArguments.Parse(args.Argument)["reply"];
                     // A missing or non-string "text" entry counts as empty, and an empty or
                     // all-whitespace reply is dropped without a call.
                     var text = args.UserInput.TryGetValue("text", out var value) ? value as string ?? "" : "";
                     if (text.Trim().Length == 0) return;
-                    Log.Info("toast reply to " + url);
-                    _reply?.Invoke(url, text);
+                    Log.Info("toast reply to " + target);
+                    _reply?.Invoke(target, text);
                     return;
                 }
 
