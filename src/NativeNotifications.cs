@@ -402,9 +402,9 @@ internal static class NativeNotifications
                     35f))
                     g.FillRectangle(wash, 0, 0, 364, 180);
 
-                using var pinFont = new System.Drawing.Font("Segoe MDL2 Assets", 96);
-                using var pinBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(38, 255, 255, 255));
-                g.DrawString(char.ConvertFromUtf32(0xE717), pinFont, pinBrush, new System.Drawing.PointF(214, 50));
+                using var watermarkFont = new System.Drawing.Font("Segoe MDL2 Assets", 96);
+                using var watermarkBrush = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(38, 255, 255, 255));
+                g.DrawString(char.ConvertFromUtf32(0xE717), watermarkFont, watermarkBrush, new System.Drawing.PointF(214, 50));
             }
             image.Save(path, System.Drawing.Imaging.ImageFormat.Png);
             return path;
